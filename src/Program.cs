@@ -162,8 +162,9 @@ namespace HWServer
                         }
                         pipeServer.Write(response, 0, response.Length);
                         // Waiting for the drain before Disconnect keeps the reply from being
-                        // discarded while the client has not read it yet.
-                        pipeServer.WaitForPipeDrain();
+                        // discarded while the client has not read it yet; only Windows pipes have
+                        // a drain, a Unix socket keeps the reply readable after the disconnect.
+                        if (OperatingSystem.IsWindows()) pipeServer.WaitForPipeDrain();
                         pipeServer.Disconnect();
                     }
                     else if (receivedMessage == "stopServer")
@@ -173,7 +174,7 @@ namespace HWServer
                         cts.Cancel();
                         byte[] response = utf8.GetBytes("server is exit..");
                         pipeServer.Write(response, 0, response.Length);
-                        pipeServer.WaitForPipeDrain();
+                        if (OperatingSystem.IsWindows()) pipeServer.WaitForPipeDrain();
                         pipeServer.Disconnect();
                         break;
                     }
