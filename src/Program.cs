@@ -160,11 +160,20 @@ namespace HWServer
                         {
                             response = utf8.GetBytes(strResult);
                         }
-                        pipeServer.Write(response, 0, response.Length);
-                        // Waiting for the drain before Disconnect keeps the reply from being
-                        // discarded while the client has not read it yet; only Windows pipes have
-                        // a drain, a Unix socket keeps the reply readable after the disconnect.
-                        if (OperatingSystem.IsWindows()) pipeServer.WaitForPipeDrain();
+                        // A client that closes its end before reading the reply breaks the pipe;
+                        // only that client loses its answer, and the server goes on to the next.
+                        try
+                        {
+                            pipeServer.Write(response, 0, response.Length);
+                            // Waiting for the drain before Disconnect keeps the reply from being
+                            // discarded while the client has not read it yet; only Windows pipes
+                            // have a drain, a Unix socket keeps the reply readable after the
+                            // disconnect.
+                            if (OperatingSystem.IsWindows()) pipeServer.WaitForPipeDrain();
+                        }
+                        catch (IOException)
+                        {
+                        }
                         pipeServer.Disconnect();
                     }
                     else if (receivedMessage == "stopServer")
@@ -173,8 +182,16 @@ namespace HWServer
                         // source is a separate one and is not cancelled here.
                         cts.Cancel();
                         byte[] response = utf8.GetBytes("server is exit..");
-                        pipeServer.Write(response, 0, response.Length);
-                        if (OperatingSystem.IsWindows()) pipeServer.WaitForPipeDrain();
+                        // The server stops even when the client has closed its end before the
+                        // answer.
+                        try
+                        {
+                            pipeServer.Write(response, 0, response.Length);
+                            if (OperatingSystem.IsWindows()) pipeServer.WaitForPipeDrain();
+                        }
+                        catch (IOException)
+                        {
+                        }
                         pipeServer.Disconnect();
                         break;
                     }
@@ -187,6 +204,9 @@ namespace HWServer
             // Waits for the sampling thread to see the cancel, which can take up to one sleep of
             // about a second, so the process exits only after the loop ends.
             csupdateThread.Join();
+            // Releases the hardware access that Open took, once the sampling thread no longer
+            // reads it.
+            computer.Close();
         }
     }
 }

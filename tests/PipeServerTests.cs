@@ -69,6 +69,21 @@ namespace HWServer.Tests
         }
 
         [Fact]
+        public void ClientsClosingBeforeTheReplyLeaveServerServingAndStopping()
+        {
+            server = Start("EVMETO_HWInfoServer");
+            // Each client closes its end right after its command, so the reply meets a broken pipe.
+            foreach (string command in new[] { "readData", "readData", "readData", "stopServer" })
+            {
+                using var client = new NamedPipeClientStream(".", "EVMETO_HWInfoServer", PipeDirection.InOut);
+                client.Connect(20000);
+                client.Write(Encoding.UTF8.GetBytes(command));
+            }
+            Assert.True(server.WaitForExit(10000));
+            Assert.Equal(0, server.ExitCode);
+        }
+
+        [Fact]
         public void UnknownCommandGetsNoAnswerAndServerGoesOn()
         {
             server = Start("EVMETO_HWInfoServer");

@@ -136,6 +136,9 @@ namespace LibreHardwareMonitor.Hardware
             }
         }
 
+        // Drops the devices that Open found; nothing of them is held open between readings.
+        public void Close() => Hardware.Clear();
+
         public void Accept(IVisitor visitor) => visitor.VisitComputer(this);
 
         public void Traverse(IVisitor visitor)
