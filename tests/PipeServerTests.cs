@@ -37,7 +37,10 @@ namespace HWServer.Tests
         {
             if (server != null && !server.HasExited)
             {
+                // Waits for the killed server to be gone, so the next test's client cannot still
+                // reach its socket.
                 server.Kill();
+                server.WaitForExit();
             }
         }
 
